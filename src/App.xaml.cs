@@ -261,7 +261,7 @@ public partial class App : Application
     private static void ShowExpired(License.Status status)
     {
         var text = status.Reason + "\n\n"
-                 + $"本版本有效期至 {License.ValidUntilText}，到期后需要在线升级到新版本才能继续使用。\n\n"
+                 + $"本版本有效期至 {License.ExpiresText}，到期后需要在线升级到新版本才能继续使用。\n\n"
                  + "现在检查更新吗？";
         // Yes is the default button. Any other answer closes the dialog without checking for
         // updates.

@@ -126,6 +126,128 @@ public static class ClipExporter
         return buffer;
     }
 
+    /// <summary>
+    /// 逐帧转成长度前缀写进 mdat，再在文件尾写 moov（一个视频轨，单个 chunk）。
+    /// mdat 前先留 8 字节 free：片段超过 4 GiB 时把它改成 64 位的 mdat 头。
+    /// </summary>
+    private static void WriteMp4(FileStream source, IReadOnlyList<(long Offset, int Length)> frames, H264ParamSets sets,
+        int width, int height, double frameRate, string outputPath)
+    {
+        var delta = (uint)Math.Max(1, Math.Round(TimeBase / frameRate));
+        var sizes = new List<uint>(frames.Count);
+        var keys = new List<uint>();
+
+        using var output = new FileStream(outputPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 1024 * 1024);
+        var ftyp = Box("ftyp", Ascii("isom"), U32(512), Ascii("isomiso2avc1mp41"));
+        output.Write(ftyp);
+        var headerAt = output.Position;
+        output.Write(Box("free"));
+        output.Write(U32(0));
+        output.Write(Ascii("mdat"));
+        var dataAt = output.Position;
+
+        for (var i = 0; i < frames.Count; i++)
+        {
+            var sample = ToAvcc(ReadFrame(source, frames[i]), out var keyFrame);
+            output.Write(sample);
+            sizes.Add((uint)sample.Length);
+            if (keyFrame) keys.Add((uint)i + 1);
+            if ((i + 1) % 300 == 0) Log?.Invoke($"正在导出 {i + 1}/{frames.Count} 帧…");
+        }
+
+        // mdat 的大小：能放进 32 位就写在原来的头里，否则占用前面的 free，改写成 size=1 + 64 位大小。
+        var mdatSize = output.Position - dataAt + 8;
+        output.Seek(headerAt, SeekOrigin.Begin);
+        if (mdatSize <= uint.MaxValue)
+        {
+            output.Seek(8, SeekOrigin.Current);
+            output.Write(U32((uint)mdatSize));
+        }
+        else
+        {
+            output.Write(U32(1));
+            output.Write(Ascii("mdat"));
+            output.Write(U64((ulong)mdatSize + 8));
+        }
+        output.Seek(0, SeekOrigin.End);
+
+        var duration = delta * (uint)frames.Count;
+        var identity = Concat(U32(0x00010000), U32(0), U32(0), U32(0), U32(0x00010000), U32(0), U32(0), U32(0), U32(0x40000000));
+        var mvhd = FullBox("mvhd", 0, 0, U32(0), U32(0), U32(TimeBase), U32(duration), U32(0x00010000), U16(0x0100),
+            new byte[10], identity, new byte[24], U32(2));
+        var tkhd = FullBox("tkhd", 0, 3, U32(0), U32(0), U32(1), U32(0), U32(duration), new byte[8], U16(0), U16(0),
+            U16(0), U16(0), identity, U32((uint)width << 16), U32((uint)height << 16));
+        var mdhd = FullBox("mdhd", 0, 0, U32(0), U32(0), U32(TimeBase), U32(duration), U16(0x55C4), U16(0));
+        var hdlr = FullBox("hdlr", 0, 0, U32(0), Ascii("vide"), new byte[12], Ascii("VideoHandler\0"));
+        var vmhd = FullBox("vmhd", 0, 1, new byte[8]);
+        var dinf = Box("dinf", FullBox("dref", 0, 0, U32(1), FullBox("url ", 0, 1)));
+
+        var avc1 = Box("avc1", new byte[6], U16(1), new byte[16], U16((ushort)width), U16((ushort)height),
+            U32(0x00480000), U32(0x00480000), U32(0), U16(1), new byte[32], U16(0x0018), U16(0xFFFF),
+            Box("avcC", sets.BuildAvcC()));
+        var stsd = FullBox("stsd", 0, 0, U32(1), avc1);
+        var stts = FullBox("stts", 0, 0, U32(1), U32((uint)frames.Count), U32(delta));
+        var stss = FullBox("stss", 0, 0, U32((uint)keys.Count), Concat(keys.Select(U32).ToArray()));
+        var stsc = FullBox("stsc", 0, 0, U32(1), U32(1), U32((uint)frames.Count), U32(1));
+        var stsz = FullBox("stsz", 0, 0, U32(0), U32((uint)frames.Count), Concat(sizes.Select(U32).ToArray()));
+        var stco = dataAt > uint.MaxValue
+            ? FullBox("co64", 0, 0, U32(1), U64((ulong)dataAt))
+            : FullBox("stco", 0, 0, U32(1), U32((uint)dataAt));
+        var stbl = Box("stbl", stsd, stts, stss, stsc, stsz, stco);
+
+        var trak = Box("trak", tkhd, Box("mdia", mdhd, hdlr, Box("minf", vmhd, dinf, stbl)));
+        output.Write(Box("moov", mvhd, trak));
+        Log?.Invoke($"已导出 {frames.Count} 帧 → {outputPath}");
+    }
+
+    private static byte[] Box(string type, params byte[][] parts)
+    {
+        var body = Concat(parts);
+        var box = new byte[8 + body.Length];
+        BinaryPrimitives.WriteUInt32BigEndian(box, (uint)box.Length);
+        Ascii(type).CopyTo(box, 4);
+        body.CopyTo(box, 8);
+        return box;
+    }
+
+    private static byte[] FullBox(string type, byte version, uint flags, params byte[][] parts) =>
+        Box(type, [U32(((uint)version << 24) | flags), .. parts]);
+
+    private static byte[] Concat(params byte[][] parts)
+    {
+        var output = new byte[parts.Sum(part => part.Length)];
+        var at = 0;
+        foreach (var part in parts)
+        {
+            part.CopyTo(output, at);
+            at += part.Length;
+        }
+        return output;
+    }
+
+    private static byte[] Ascii(string text) => System.Text.Encoding.ASCII.GetBytes(text);
+
+    private static byte[] U16(ushort value)
+    {
+        var output = new byte[2];
+        BinaryPrimitives.WriteUInt16BigEndian(output, value);
+        return output;
+    }
+
+    private static byte[] U32(uint value)
+    {
+        var output = new byte[4];
+        BinaryPrimitives.WriteUInt32BigEndian(output, value);
+        return output;
+    }
+
+    private static byte[] U64(ulong value)
+    {
+        var output = new byte[8];
+        BinaryPrimitives.WriteUInt64BigEndian(output, value);
+        return output;
+    }
+
     /// <summary>把 Annex-B 起始码换成 4 字节长度前缀，顺便判断这一帧里有没有 IDR。</summary>
     private static byte[] ToAvcc(byte[] annexB, out bool keyFrame)
     {
