@@ -31,6 +31,7 @@ public sealed class FrameWindow(string dataPath, string indexPath, int spanFrame
     private long _focusAt;
     private long _hits;
     private long _misses;
+    private int _generation;        // Counts Clear calls, so a cleared window is filled again at the same focus
     private Thread? _thread;
     private volatile bool _disposed;
 
@@ -107,6 +108,7 @@ public sealed class FrameWindow(string dataPath, string indexPath, int spanFrame
         {
             _frames.Clear();
             Interlocked.Exchange(ref _bytes, 0);
+            _generation++;
         }
     }
 
@@ -175,7 +177,7 @@ public sealed class FrameWindow(string dataPath, string indexPath, int spanFrame
         var index = new RecordingIndex(_indexPath);
         FileStream? data = null;
         VideoDecoder? decoder = null;
-        int filledFocus = -1;
+        (int Focus, int Generation) filled = (-1, -1);
         try
         {
             decoder = new VideoDecoder();
@@ -183,10 +185,10 @@ public sealed class FrameWindow(string dataPath, string indexPath, int spanFrame
             {
                 _wake.WaitOne(50);
                 if (_disposed) break;
-                int focus, direction;
+                int focus, direction, generation;
                 long focusAt;
-                lock (_gate) { focus = _focus; direction = _direction; focusAt = _focusAt; }
-                if (focus < 0 || focus == filledFocus) continue;
+                lock (_gate) { focus = _focus; direction = _direction; focusAt = _focusAt; generation = _generation; }
+                if (focus < 0 || filled == (focus, generation)) continue;
                 // Forward play decodes on the track's own decoder: rest until the focus stands still or moves back.
                 if (direction == 1 && Environment.TickCount64 - focusAt < ForwardRestMs) continue;
 
@@ -198,7 +200,7 @@ public sealed class FrameWindow(string dataPath, string indexPath, int spanFrame
                 }
                 index.Refresh();
                 if (index.Count == 0) continue;
-                if (FillBehind(focus, index, data, decoder)) filledFocus = focus;
+                if (FillBehind(focus, index, data, decoder)) filled = (focus, generation);
             }
         }
         catch (Exception)
