@@ -12,9 +12,13 @@ fi
 
 work="${FFMPEG_BUILD_DIR:-$root/obj/ffmpeg-src}"
 mkdir -p "$work/apt/lists/partial" "$work/apt/cache/archives/partial" "$work/src"
+# The archive address comes from the machine's own apt configuration (deb822 first, then the one-line format).
+archive="$(awk '$1 == "URIs:" { print $2; exit }' /etc/apt/sources.list.d/*.sources 2>/dev/null || true)"
+[ -n "$archive" ] || archive="$(awk '$1 == "deb" { sub(/^[ \t]*deb[ \t]+(\[[^\]]*\][ \t]*)?/, ""); print $1; exit }' /etc/apt/sources.list 2>/dev/null || true)"
+[ -n "$archive" ] || { echo "build-ffmpeg.sh: no package archive address found in /etc/apt/sources.list.d/*.sources or /etc/apt/sources.list" >&2; exit 1; }
 # A private source list, lists folder and cache folder, so the system's apt setup stays as it is.
 cat > "$work/apt/sources.list" <<LIST
-deb-src http://deb.debian.org/debian trixie main
+deb-src $archive trixie main
 LIST
 opts=(-o Dir::Etc::SourceList="$work/apt/sources.list" -o Dir::Etc::SourceParts=/dev/null
       -o Dir::State::Lists="$work/apt/lists" -o Dir::Cache="$work/apt/cache")

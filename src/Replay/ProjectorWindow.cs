@@ -8,8 +8,9 @@ namespace PoomsaeIVR.Replay;
 
 /// <summary>
 /// Projects the replay views onto the extended screen: a borderless, black, topmost window that shows the views live
-/// through a <see cref="VisualBrush"/>, so zoom, pan and the view mode follow. It takes no focus (the replay window keeps
-/// the keyboard), and a <see cref="TopmostGuard"/> keeps it above a screen-casting window that also grabs the topmost.
+/// through a <see cref="VisualBrush"/>, so zoom, pan and the view mode follow. It asks not to be activated when it opens
+/// (<see cref="Window.ShowActivated"/>), and the replay window activates itself again right after, so the keyboard stays
+/// there; a <see cref="TopmostGuard"/> keeps it above a screen-casting window that also grabs the topmost.
 /// </summary>
 public sealed class ProjectorWindow : Window
 {
@@ -39,6 +40,8 @@ public sealed class ProjectorWindow : Window
         _guardTimer.Tick += (_, _) => _guard?.Tick(DateTime.Now);
         SourceInitialized += (_, _) =>
         {
+            // The window now stands on the extended screen; maximized, it takes exactly that monitor's bounds.
+            WindowState = WindowState.Maximized;
             _guard = new TopmostGuard(new Win32Desktop(new WindowInteropHelper(this).Handle));
             _guard.Notice += message => Notice?.Invoke(message);
             _guardTimer.Start();
