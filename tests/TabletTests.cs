@@ -6,8 +6,8 @@ using TabletStandIn;
 
 namespace PoomsaeIVR.Tests;
 
-/// <summary>Two stand-in tablets, on 127.0.0.21 and 127.0.0.22 with the fixed ports the program uses, so stand-ins started by hand
-/// on 127.0.0.1 and 127.0.0.2 can run beside them.</summary>
+/// <summary>Two stand-in tablets, on 127.0.0.21 and 127.0.0.22 with the fixed ports the program uses, so stand-ins
+/// started by hand on 127.0.0.1 and 127.0.0.2 can run beside them.</summary>
 public sealed class TabletsFixture : IDisposable
 {
     public const string First = "127.0.0.21", Second = "127.0.0.22", Nobody = "127.0.0.9";
