@@ -55,8 +55,8 @@ public partial class App : Application
         if (e.Args.Length >= 3 && e.Args[0] == "--record")
         {
             var rest = e.Args.Skip(3).ToArray();
-            // int.Parse throws if the second argument is not a number.
-            Environment.Exit(RecordTest.Run(e.Args[1], int.Parse(e.Args[2]), rest));
+            // A second argument that is not a number exits with 1, as a recording without frames does.
+            Environment.Exit(int.TryParse(e.Args[2], out var seconds) ? RecordTest.Run(e.Args[1], seconds, rest) : 1);
             return;
         }
 

@@ -67,7 +67,8 @@ public sealed class AppSettings
         catch (Exception) { }
 
         var fresh = new AppSettings { RetentionSinceUtc = DateTime.UtcNow };
-        fresh.Save();
+        // Defaults are written only where no file is; one that could not be read stays as it is.
+        if (!File.Exists(FilePath)) fresh.Save();
         return fresh;
     }
 

@@ -803,10 +803,12 @@ public partial class ReplayWindow : Window
         if (!_live || _trailingSeconds > 0) return;
         if (_controller.Refresh() == 0) return;
 
+        var end = _rangeEnd;
         _rangeEnd = Math.Max(0, _controller.TickCount - 1);
         UpdateTimelineRange();
-        // An out point that is set follows the growing end of a live recording.
-        if (_markOut >= 0) _markOut = _rangeEnd;
+        // An out point on the end follows the growing end of a live recording; one set before the
+        // end stays where the user put it.
+        if (_markOut >= 0 && _markOut == end) _markOut = _rangeEnd;
         // The tail frame is decoded with scrub mode off for this call.
         if (_follow && !_playing) RenderAt(_rangeEnd, cache: false);
         UpdateInfo();
@@ -1117,6 +1119,8 @@ public partial class ReplayWindow : Window
         finally
         {
             ExportButton.IsEnabled = true;
+            // The static callback lets go of this window once the export is over.
+            ClipExporter.Log = null;
         }
     }
 

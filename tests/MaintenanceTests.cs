@@ -96,6 +96,11 @@ public class SettingsTests
         upgraded.Save();
         var again = AppSettings.Load();
         Assert.Equal((1.35f, 512, 1280), (again.Brightness, again.ReplayCacheMb, again.Capture.Width));
+
+        // A file that does not parse gives the defaults and stays as it was.
+        File.WriteAllText(file, "{\"Camera1Ip\":");
+        Assert.Equal("192.168.1.101", AppSettings.Load().Camera1Ip);
+        Assert.Equal("{\"Camera1Ip\":", File.ReadAllText(file));
     }
 }
 

@@ -1,6 +1,7 @@
 using FFmpeg.AutoGen;
 using PoomsaeIVR.Codec;
 using PoomsaeIVR.Diagnostics;
+using PoomsaeIVR.Recording;
 using PoomsaeIVR.Replay;
 
 namespace PoomsaeIVR.Tests;
@@ -98,6 +99,76 @@ public class ReplayTests(SessionFixture session)
         writer.Wait();
         Assert.True(code == 0, File.ReadAllText(log));
         Assert.Matches(@"新增 [1-9]", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public void Render_AFrameThatWasShortWhenSkippedTo_ComesOutRightOnceWritten()
+    {
+        string directory;
+        using (var recording = TestMedia.Record(TestMedia.TempFolder(), session.Units, 41)) directory = recording.Directory;
+        var data = Path.Combine(directory, "cam1.h264");
+        var full = File.ReadAllBytes(data);
+        File.WriteAllBytes(data, full[..^10]);   // The recorder has not written the end of frame 40 yet
+        using var live = new ReplayController(directory, Names);
+        live.Refresh();
+        Release(live.Render(31));
+        Assert.Null(live.Render(40)[0]);
+
+        using (var rest = new FileStream(data, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) rest.Write(full, full.Length - 10, 10);
+        var shown = live.Render(40);
+        using var fresh = new ReplayController(directory, Names);
+        fresh.Refresh();
+        var expected = fresh.Render(40);
+        Assert.True(expected[0]!.Pixels.AsSpan().SequenceEqual(shown[0]!.Pixels));
+        Release(expected);
+        Release(shown);
+    }
+
+    [Fact]
+    public void Timeline_WhileRecording_FollowsTheCameraThatGoesOnAfterTheFirstStops()
+    {
+        using var recording = new RecordingSession(TestMedia.TempFolder(), Names, DateTimeOffset.Now.ToUnixTimeMilliseconds());
+        using var controller = new ReplayController(recording.Directory, Names);
+        for (var i = 0; i < 30; i++) recording.Append(0, TestMedia.Unit(session.Units[i], TestMedia.TimeOf(i, 0)));
+        recording.Flush();
+        Assert.Equal(30, controller.Refresh());
+
+        for (var i = 0; i < 90; i++) recording.Append(1, TestMedia.Unit(session.Units[i], TestMedia.TimeOf(i, 1)));
+        recording.Flush();
+        controller.Refresh();
+        var last = controller.TickCount - 1;
+        Assert.Equal((29, 89), (controller.Timeline.IndexFor(last, 0), controller.Timeline.IndexFor(last, 1)));
+        Assert.Equal(TestMedia.TimeOf(89, 1), controller.Timeline.EndTimeMs);
+    }
+
+    [Fact]
+    public void RecordingSession_StartedAgainInTheSameSecond_KeepsTheEarlierRecording()
+    {
+        var root = TestMedia.TempFolder();
+        var start = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+        string earlierIndex;
+        using (var earlier = new RecordingSession(root, Names, start))
+        {
+            earlier.Append(0, TestMedia.Unit(session.Units[0], 1000));
+            earlierIndex = earlier.IndexPath(0);
+        }
+        using var later = new RecordingSession(root, Names, start);
+        Assert.NotEqual(Path.GetDirectoryName(earlierIndex), later.Directory);
+        Assert.Matches(@"^\d{8}-\d{6}$", Path.GetFileName(later.Directory));
+        Assert.Equal(1, new RecordingIndex(earlierIndex).Refresh());
+    }
+
+    [Fact]
+    public void RecordingIndex_ReadsAFileTheRecorderWroteAnewFromItsStart()
+    {
+        var path = Path.Combine(TestMedia.TempFolder(), "cam1.idx");
+        var index = new RecordingIndex(path);
+        foreach (var frames in new[] { 5, 3 })
+        {
+            using (var recording = TestMedia.Record(TestMedia.TempFolder(), session.Units, frames))
+                File.Copy(recording.IndexPath(0), path, overwrite: true);
+            Assert.Equal(frames, index.Refresh());
+        }
     }
 
     /// <summary>Over budget: what lies outside the span goes first, then the side the playhead moves away from; a frame

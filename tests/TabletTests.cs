@@ -1,6 +1,8 @@
+using System.Net;
 using PoomsaeIVR.Capture;
 using PoomsaeIVR.Device;
 using PoomsaeIVR.Diagnostics;
+using PoomsaeIVR.Media;
 using PoomsaeIVR.Recording;
 using TabletStandIn;
 
@@ -57,6 +59,14 @@ public class TabletTests(TabletsFixture tablets)
     }
 
     [Fact]
+    public void Start_TakesTheParameterSetsFromAnSdpWhoseFmtpLineGoesOnAfterThem()
+    {
+        using var client = new RtspClient(TabletsFixture.Second);
+        client.Start();
+        Assert.Equal((7, 8), (client.Sps.FirstOrDefault() & 0x1F, client.Pps.FirstOrDefault() & 0x1F));
+    }
+
+    [Fact]
     public void Connect_ToAnAddressWithoutATablet_ThrowsAndSetsLastError()
     {
         using var camera = new CameraLink(1, "机位 2");
@@ -102,6 +112,20 @@ public class TabletTests(TabletsFixture tablets)
         Assert.Equal(55, known.BatteryLevel);
 
         Assert.False((await device.GetStatusAsync(TabletsFixture.Nobody)).Reachable);
+
+        // A device that sends null or text where a number belongs: those fields read 0, the rest as sent.
+        using var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.23:8555/");
+        listener.Start();
+        var serving = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            await context.Response.OutputStream.WriteAsync("{\"streaming\":true,\"width\":null,\"iso\":\"auto\",\"batteryC\":null,\"fps\":30}"u8.ToArray());
+            context.Response.Close();
+        });
+        var odd = await device.GetStatusAsync("127.0.0.23");
+        await serving;
+        Assert.Equal((true, true, 0, 0, 0d, 30), (odd.Reachable, odd.Streaming, odd.Width, odd.Iso, odd.BatteryC, odd.Fps));
 
         var time = await device.GetTimeAsync(TabletsFixture.Second);
         Assert.NotNull(time);

@@ -173,7 +173,8 @@ public sealed class DeviceClient : IDisposable
         root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.True;
 
     private static int Int(JsonElement root, string name) =>
-        root.TryGetProperty(name, out var value) && value.TryGetInt32(out var number) ? number : 0;
+        root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number)
+            ? number : 0;
 
     /// <summary>
     /// Unlike Int, a missing, non-number or out-of-range value gives null instead of 0, so "not
@@ -193,7 +194,8 @@ public sealed class DeviceClient : IDisposable
     }
 
     private static double Double(JsonElement root, string name) =>
-        root.TryGetProperty(name, out var value) && value.TryGetDouble(out var number) ? number : 0;
+        root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number)
+            ? number : 0;
 
     /// <summary>
     /// Missing or non-string values give the fallback.

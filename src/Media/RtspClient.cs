@@ -109,6 +109,9 @@ public sealed class RtspClient : IDisposable
     public void Start()
     {
         if (_running) return;
+        // A retry after a failed handshake starts with no session id and no bytes left from it.
+        _session = string.Empty;
+        _rxPos = _rxLen = 0;
 
         // The large kernel receive buffer keeps stream data queued while the pump thread is busy
         // in frame handlers.
@@ -250,8 +253,9 @@ public sealed class RtspClient : IDisposable
 
             var markerIndex = line.IndexOf("sprop-parameter-sets=", StringComparison.Ordinal);
             if (markerIndex < 0) continue;
-            // First entry is SPS, second PPS. A later fmtp line overwrites earlier values.
-            var sets = line[(markerIndex + "sprop-parameter-sets=".Length)..].Trim()
+            // First entry is SPS, second PPS; the value ends at the next ';' parameter. A later fmtp
+            // line overwrites earlier values.
+            var sets = line[(markerIndex + "sprop-parameter-sets=".Length)..].Split(';')[0].Trim()
                 .Split(',', StringSplitOptions.RemoveEmptyEntries);
             // Undecodable base64 yields an empty array, which counts as no parameter set.
             if (sets.Length >= 1) _sps = SafeBase64(sets[0].Trim());
@@ -411,7 +415,13 @@ public sealed class RtspClient : IDisposable
     private void DrainMessage()
     {
         ReadLine(); // 请求行
-        while (ReadLine().Length != 0) { /* 头部 */ }
+        var length = 0;
+        for (var line = ReadLine(); line.Length != 0; line = ReadLine())
+        {
+            // 头部；带正文的（Content-Length）正文也一并读掉，免得当成下一条消息
+            if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) int.TryParse(line[15..], out length);
+        }
+        if (length > 0) ReadExact(new byte[length], 0, length);
     }
 
     private void KeepAliveLoop()

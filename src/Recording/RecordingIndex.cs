@@ -31,13 +31,10 @@ public sealed class RecordingIndex
             // Share ReadWrite and Delete so the open succeeds while the recorder holds its write
             // handle and does not block the sweeper from deleting the session.
             using var fs = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 64 * 1024);
-            if (fs.Length <= _readPosition)
-            {
-                // A file shorter than what was already read means it was recreated. Entries are
-                // dropped and reading resumes at the new length, rounded down to a whole record.
-                if (fs.Length < _readPosition) Reset(fs.Length); // 文件被重建了
-                return _entries.Count;
-            }
+            // A file shorter than what was already read means it was recreated. Entries are
+            // dropped and the new file is read from its start.
+            if (fs.Length < _readPosition) Reset(0); // 文件被重建了
+            if (fs.Length <= _readPosition) return _entries.Count;
             fs.Seek(_readPosition, SeekOrigin.Begin);
             var buffer = new byte[FrameIndexEntry.RecordSize * 256];
             int read;

@@ -83,8 +83,10 @@ public sealed class RecordingSession : IDisposable
         public void Dispose()
         {
             Flush();
-            _data.Dispose();
-            _index.Dispose();
+            // A final flush that fails (disk full) still closes the handle; the error is swallowed
+            // like Flush's, so the index and the other cameras' streams are closed too.
+            try { _data.Dispose(); } catch (IOException) { }
+            try { _index.Dispose(); } catch (IOException) { }
         }
     }
 
@@ -102,9 +104,12 @@ public sealed class RecordingSession : IDisposable
         StartTimeMs = startTimeMs;
         Names = names.ToArray();
         // The local start time to the second becomes the directory name, which is the shape
-        // RetentionSweeper.SessionName accepts. Two sessions started in the same second share a
-        // directory, and Create truncates the earlier files.
-        string stamp = DateTimeOffset.FromUnixTimeMilliseconds(startTimeMs).ToLocalTime().ToString("yyyyMMdd-HHmmss");
+        // RetentionSweeper.SessionName accepts. A name an earlier session already holds moves on to
+        // the next free second, so Create never truncates that session's files.
+        var start = DateTimeOffset.FromUnixTimeMilliseconds(startTimeMs).ToLocalTime();
+        string stamp = start.ToString("yyyyMMdd-HHmmss");
+        for (int i = 1; System.IO.Directory.Exists(Path.Combine(root, stamp)); i++)
+            stamp = start.AddSeconds(i).ToString("yyyyMMdd-HHmmss");
         Directory = System.IO.Directory.CreateDirectory(Path.Combine(root, stamp)).FullName;
 
         _sinks = new CameraSink[names.Count];

@@ -4,7 +4,8 @@ namespace PoomsaeIVR.Replay;
 /// The shared clock of the replay. Records are not aligned when recording, so the time is aligned when playing instead.
 ///
 /// One axis for the whole session makes the playback positions of the cameras comparable. The axis is taken from the
-/// camera with the most frames; every tick on it maps to the last frame of each camera at or before that time.
+/// camera with the most frames not yet on it; every tick on it maps to the last frame of each camera at or before that
+/// time.
 /// </summary>
 public sealed class ReplayTimeline(params ReplayTrack[] tracks)
 {
@@ -70,23 +71,22 @@ public sealed class ReplayTimeline(params ReplayTrack[] tracks)
     {
         foreach (var track in _tracks) track.Refresh();
 
-        // Re-pick while the reference has no frames yet, so the pick does not lock onto a camera that is still empty.
-        if (_reference < 0 || _tracks[_reference].Entries.Count == 0)
-        {
-            int best = -1, bestCount = 0;
-            for (int i = 0; i < _tracks.Length; i++)
-                if (_tracks[i].Entries.Count > bestCount) { bestCount = _tracks[i].Entries.Count; best = i; }
-            _reference = best;
-        }
-        if (_reference < 0) return 0;
+        // Picked again on every refresh: the camera with the most frames not yet on the axis carries it on, so a camera
+        // that started first, runs slower or stopped earlier does not hold it.
+        int best = -1, bestCount = 0;
+        for (int i = 0; i < _tracks.Length; i++)
+            if (_tracks[i].Entries.Count - _consumed[i] > bestCount) { bestCount = _tracks[i].Entries.Count - _consumed[i]; best = i; }
+        if (best < 0) return 0;
+        _reference = best;
 
         var reference = _tracks[_reference].Entries;
         int added = 0;
         // Only ticks past the ones already on the axis are added. Existing ticks are never
-        // rewritten.
-        while (_times.Count < reference.Count)
+        // rewritten, so a frame older than the axis's end gets its tick at that end.
+        while (_consumed[_reference] < reference.Count)
         {
-            long time = reference[_times.Count].TimeMs;
+            long time = reference[_consumed[_reference]].TimeMs;
+            if (_times.Count > 0) time = Math.Max(time, _times[^1]);
             _times.Add(time);
             for (int t = 0; t < _tracks.Length; t++)
             {

@@ -274,7 +274,7 @@ public sealed class ReplayTrack(string dataPath, string indexPath, string name, 
         return frame;
     }
 
-    /// <summary>Read and decode one frame; only a rendered frame moves the decoded position.</summary>
+    /// <summary>Read and decode one frame; every frame fed to the decoder moves the decoded position.</summary>
     private FrameData? DecodeAt(int index, bool render)
     {
         var entry = _index.Entries[index];
@@ -286,7 +286,7 @@ public sealed class ReplayTrack(string dataPath, string indexPath, string name, 
 
         if (_decoder is null) return null;
         var frame = _decoder.Decode(payload, render);
-        if (render) _decodedIndex = index;
+        _decodedIndex = index;
         return frame;
     }
 

@@ -222,13 +222,17 @@ public static class Updater
             CopyTree(sourceRoot, targetDir, log);
 
             var newExe = Path.Combine(targetDir, "PoomsaeIVR.exe");
+            // A package root inside its staging folder (a zip with one top folder) is cleaned up
+            // with that staging folder.
+            var staging = Path.GetDirectoryName(sourceRoot);
+            var cleanup = Path.GetFileName(staging)?.StartsWith("staging-", StringComparison.Ordinal) == true ? staging! : sourceRoot;
             try
             {
                 var psi = new ProcessStartInfo(newExe)
                 {
                     UseShellExecute = true,
                     WorkingDirectory = targetDir,
-                    ArgumentList = { "--cleanup", sourceRoot }
+                    ArgumentList = { "--cleanup", cleanup }
                 };
                 Process.Start(psi);
             }

@@ -104,7 +104,7 @@ public sealed class Tablet(string host, string model, string device, int battery
                "m=video 0 RTP/AVP 96\r\n" +
                "a=rtpmap:96 H264/90000\r\n" +
                "a=fmtp:96 packetization-mode=1;sprop-parameter-sets=" +
-               $"{Convert.ToBase64String(encoder.Sps)},{Convert.ToBase64String(encoder.Pps)}\r\n" +
+               $"{Convert.ToBase64String(encoder.Sps)},{Convert.ToBase64String(encoder.Pps)};profile-level-id={Convert.ToHexString(encoder.Sps, 1, 3)}\r\n" +
                "a=control:trackID=0\r\n";
     }
 
