@@ -414,14 +414,8 @@ public sealed class RtspClient : IDisposable
 
     private void DrainMessage()
     {
-        ReadLine(); // 请求行
-        var length = 0;
-        for (var line = ReadLine(); line.Length != 0; line = ReadLine())
-        {
-            // 头部；带正文的（Content-Length）正文也一并读掉，免得当成下一条消息
-            if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) int.TryParse(line[15..], out length);
-        }
-        if (length > 0) ReadExact(new byte[length], 0, length);
+        // 请求行、头部连同正文（Content-Length）一起读掉，正文不会被当成下一条消息
+        ReadResponse();
     }
 
     private void KeepAliveLoop()
