@@ -65,7 +65,7 @@ public partial class App : Application
         {
             // A missing or non-numeric third argument gives 0, and any value of 0 or below passes
             // true as the third constructor argument.
-            var selectedCamera = e.Args.Length >= 3 && int.TryParse(e.Args[2], out var c) ? c : 0;
+            var trailingSeconds = e.Args.Length >= 3 && int.TryParse(e.Args[2], out var c) ? c : 0;
             var log = Path.Combine(AppContext.BaseDirectory, "uicheck.log");
             void Log(string line)
             {
@@ -86,7 +86,7 @@ public partial class App : Application
                 // The window is placed at -20000 and kept out of the taskbar, so it really loads
                 // and renders without being seen.
                 var replay = new ReplayWindow(e.Args[1],
-                    new[] { "机位 1", "机位 2" }, selectedCamera <= 0, selectedCamera,
+                    new[] { "机位 1", "机位 2" }, trailingSeconds <= 0, trailingSeconds,
                     -1, true, -1, -1)
                 { WindowStartupLocation = WindowStartupLocation.Manual, Left = -20000, Top = -20000, Width = 1520, Height = 900, ShowInTaskbar = false };
                 replay.Show();
@@ -97,7 +97,7 @@ public partial class App : Application
 
                 // 高级区的界面在默认状态下不显示；这里单独验证其中的拖动与速率按钮。
                 var marked = new ReplayWindow(e.Args[1],
-                        new[] { "机位 1", "机位 2" }, selectedCamera <= 0, selectedCamera,
+                        new[] { "机位 1", "机位 2" }, trailingSeconds <= 0, trailingSeconds,
                         -1, false, -1, -1)
                 { WindowStartupLocation = WindowStartupLocation.Manual, Left = -20000, Top = -20000, Width = 1520, Height = 900, ShowInTaskbar = false };
                 marked.Show();
@@ -110,10 +110,10 @@ public partial class App : Application
                     marked.ApplyMarksForTest(0.31, 0.68);
                     marked.SetRateForTest(2);
                     Pump(400);
-                    var rateOk = marked.RateSummary;
+                    var rateSummary = marked.RateSummary;
 
                     // 按给定速率播 1 s，量一下实际走过的帧数
-                    string ck(double rate)
+                    string CheckRate(double rate)
                     {
                         marked.SetRateForTest(rate);
                         var before = marked.TickForTest;
@@ -127,10 +127,10 @@ public partial class App : Application
 
                     Log("Marks " + marked.DebugSummary);
                     SaveVisual(marked, 1520, 900, "uicheck-replay-marks.png");
-                    var p25 = ck(0.25);
-                    var p1 = ck(1);
-                    var p2 = ck(2);
-                    Log($"Rate {rateOk}｜{p25}，{p1}，{p2}");
+                    var quarterSpeed = CheckRate(0.25);
+                    var normalSpeed = CheckRate(1);
+                    var doubleSpeed = CheckRate(2);
+                    Log($"Rate {rateSummary}｜{quarterSpeed}，{normalSpeed}，{doubleSpeed}");
                 }
                 marked.Close();
                 var window = new UpdateWindow { WindowStartupLocation = WindowStartupLocation.Manual, Left = -20000, Top = -20000, ShowInTaskbar = false };
