@@ -136,7 +136,7 @@ public partial class MainWindow : Window
 
         Title = "Poomsae IVR " + AppInfo.Version;
         VersionText.Text = AppInfo.Label;
-        CompanyLink.ToolTip = "点击检查在线更新 · " + Licensing.License.ExpiresLabel;
+        UpdateLink.ToolTip = "点击检查在线更新 · " + Licensing.License.ExpiresLabel;
 
         _settings = AppSettings.Load();
 
