@@ -112,7 +112,7 @@ public sealed class DeviceStatus
     /// </summary>
     public string ShutterText => ManualSensor && ExposureNs > 0
         ? $"1/{Math.Round(1_000_000_000d / ExposureNs):0}"
-        : ManualSensor ? "自动曝光" : "自动曝光";
+        : "自动曝光";
 
     /// <summary>自动 ISO 时读机器人上报的 ISO，后面带出自动 ISO 的状态。</summary>
     public string IsoText
