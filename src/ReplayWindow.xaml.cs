@@ -550,11 +550,11 @@ public partial class ReplayWindow : Window
         {
             var floor = _loop ? _loopFrom : _rangeStart;
             // Reverse never plays faster than realtime.
-            var review = Math.Min(_rate, 1.0);
+            var reverseRate = Math.Min(_rate, 1.0);
             // Reverse counts media time down from the anchor. For example, an anchor of 10,000 ms
             // with 500 ms of wall time elapsed at 2× still gives a due time of 9,500 ms, because
             // the rate is capped at 1.
-            var due = _playAnchorMs - (long)Math.Round(elapsedWall * review);
+            var due = _playAnchorMs - (long)Math.Round(elapsedWall * reverseRate);
             var target = _controller.Timeline.FindTick(due);
             if (target < floor) target = floor;
 
@@ -577,14 +577,14 @@ public partial class ReplayWindow : Window
         // time of 4,125 ms.
         var point = _playAnchorMs + (long)Math.Round(elapsedWall * _rate);
         var end = _loop ? _loopTo : _rangeEnd;
-        var target2 = _controller.Timeline.FindTick(point);
-        if (target2 > end) target2 = end;
+        var forwardTarget = _controller.Timeline.FindTick(point);
+        if (forwardTarget > end) forwardTarget = end;
 
         // The picture only moves forward, so a slow rate that maps to the tick on screen skips the
         // decode.
-        if (target2 > _controller.Tick) RenderAt(target2);
+        if (forwardTarget > _controller.Tick) RenderAt(forwardTarget);
 
-        if (target2 < end) return;
+        if (forwardTarget < end) return;
         if (_loop)
         {
             RenderAt(_loopFrom);
