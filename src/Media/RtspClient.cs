@@ -595,7 +595,7 @@ public sealed class RtspClient : IDisposable
         if (size <= 0) return;
         if (_au.Length == 0) _auTs = ts;
 
-        _au.Write(StartCode, 0, 4);
+        _au.Write(StartCode, 0, StartCode.Length);
         _au.Write(data, offset, size);
 
         var type = data[offset] & 0x1F;
@@ -639,7 +639,7 @@ public sealed class RtspClient : IDisposable
             // Example: indicator 0x7C with header 0x85 gives 0x65.
             if (_au.Length > 0 && ts != _auTs) CompleteAccessUnit();
             _auTs = ts;
-            _au.Write(StartCode, 0, 4);
+            _au.Write(StartCode, 0, StartCode.Length);
             _au.WriteByte((byte)((indicator & 0xE0) | nalType));
         }
 
@@ -672,11 +672,11 @@ public sealed class RtspClient : IDisposable
         if (key && !hasSps && _sps.Length > 0)
         {
             // Two 4-byte start codes plus SPS and PPS are placed ahead of the frame data.
-            var prefixed = new byte[8 + _sps.Length + _pps.Length];
+            var prefixed = new byte[2 * StartCode.Length + _sps.Length + _pps.Length];
             var p = 0;
-            Buffer.BlockCopy(StartCode, 0, prefixed, p, 4); p += 4;
+            Buffer.BlockCopy(StartCode, 0, prefixed, p, StartCode.Length); p += StartCode.Length;
             Buffer.BlockCopy(_sps, 0, prefixed, p, _sps.Length); p += _sps.Length;
-            Buffer.BlockCopy(StartCode, 0, prefixed, p, 4); p += 4;
+            Buffer.BlockCopy(StartCode, 0, prefixed, p, StartCode.Length); p += StartCode.Length;
             Buffer.BlockCopy(_pps, 0, prefixed, p, _pps.Length); p += _pps.Length;
 
             var combined = new byte[prefixed.Length + data.Length];
