@@ -150,7 +150,7 @@ public sealed class DeviceClient : IDisposable
         }
     }
 
-    /// <summary>读机器人的挂钟和单调钟，顺手得到单程时间（往返的一半）。</summary>
+    /// <summary>读平板的挂钟和单调钟，顺手得到单程时间（往返的一半）。</summary>
     public async Task<(long WallClockMs, long NanoTime, double RttMs)?> GetTimeAsync(string host, CancellationToken token = default)
     {
         var started = Environment.TickCount64;

@@ -25,7 +25,7 @@ public sealed class DeviceStatus
     public long Bitrate { get; set; }
     public double BatteryC { get; set; }
 
-    /// <summary>旧 APK 不会上报电量；0 在机器人身上显示 0% 是假警报。</summary>
+    /// <summary>旧 APK 不会上报电量；0 在平板身上显示 0% 是假警报。</summary>
     public int? BatteryLevel { get; set; }
 
     /// <summary>插着充电线。</summary>
@@ -114,7 +114,7 @@ public sealed class DeviceStatus
         ? $"1/{Math.Round(1_000_000_000d / ExposureNs):0}"
         : "自动曝光";
 
-    /// <summary>自动 ISO 时读机器人上报的 ISO，后面带出自动 ISO 的状态。</summary>
+    /// <summary>自动 ISO 时读平板上报的 ISO，后面带出自动 ISO 的状态。</summary>
     public string IsoText
     {
         get
@@ -134,7 +134,7 @@ public sealed class DeviceStatus
         }
     }
 
-    /// <summary>这机器人已知的能力上限，不是我们这边配错了。</summary>
+    /// <summary>这台平板已知的能力上限，不是我们这边配错了。</summary>
     public string LimitText
     {
         get

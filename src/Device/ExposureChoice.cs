@@ -75,7 +75,7 @@ public sealed class ExposureChoice
     }
 
     /// <summary>
-    /// 拿机器人上报的实际设置对齐选择器；只支持自动曝光的机型不动。
+    /// 拿平板上报的实际设置对齐选择器；只支持自动曝光的机型不动。
     /// </summary>
     public void SyncFrom(DeviceStatus status)
     {

@@ -7,7 +7,7 @@ using System.Threading;
 namespace PoomsaeIVR.Media;
 
 /// <summary>
-/// 最小可用的 RTSP 1.0 客户端，只为了对接 iPad 上的直播。
+/// 最小可用的 RTSP 1.0 客户端，只为了对接平板上的直播。
 ///
 /// 协议面很小：OPTIONS / DESCRIBE / SETUP / PLAY + 拿到 TCP 上交织的 RTP 就够了。
 ///
@@ -20,7 +20,7 @@ namespace PoomsaeIVR.Media;
 /// </summary>
 public sealed class RtspClient : IDisposable
 {
-    /// <summary>和 iPad 端约定好的交织通道：0 是视频 RTP，1 是 RTCP。</summary>
+    /// <summary>和平板端约定好的交织通道：0 是视频 RTP，1 是 RTCP。</summary>
     private const int RtpChannel = 0, RtcpChannel = 1;
 
     /// <summary>
@@ -209,7 +209,7 @@ public sealed class RtspClient : IDisposable
     {
         SendRequest("OPTIONS", _url, string.Empty);
 
-        // DESCRIBE 在 iPad 侧可能比服务端就绪更晚，短间隔轮询一小段时间即可。
+        // DESCRIBE 在平板侧可能比服务端就绪更晚，短间隔轮询一小段时间即可。
         var sdp = string.Empty;
         // Up to 25 tries, 300 ms apart: about 7.5 s plus request time.
         for (var i = 0; i < 25; i++)
@@ -243,7 +243,7 @@ public sealed class RtspClient : IDisposable
         }
     }
 
-    /// <summary>读取 iPad 在 SDP 里带的参数集（sprop-parameter-sets）。</summary>
+    /// <summary>读取平板在 SDP 里带的参数集（sprop-parameter-sets）。</summary>
     private void ParseSdp(string sdp)
     {
         foreach (var raw in sdp.Split('\n'))
