@@ -54,7 +54,7 @@ public class ReplayTests(SessionFixture session)
         using var controller = Open();
         controller.Scrub = true;
         Release(controller.Render(300));
-        Assert.True(controller.WaitCached(280, 5000));
+        for (var tick = 280; tick <= 299; tick++) Assert.True(controller.WaitCached(tick, 5000));
         var misses = controller.CacheMisses;
         for (var tick = 299; tick >= 280; tick--)
         {
